@@ -116,7 +116,7 @@ public sealed class BatchWriter
             var msg = batch[i];
             inserts.Add(new MessageInsert(
                 StreamId: _config.StreamId,
-                Sequence: startSequence + i,
+                SequenceNumber: startSequence + i,
                 ContentType: msg.ContentType,
                 Payload: msg.Payload,
                 ReceivedAt: msg.ReceivedAt
