@@ -107,6 +107,7 @@ public sealed class RelayWorker
 
         for (int attempt = 1; attempt <= config.RetryAttempts; attempt++)
         {
+            sw.Restart();
             try
             {
                 // A new request is built on every attempt because HttpClient refuses to send the
