@@ -38,6 +38,7 @@ builder.Services.AddHostedService<RetentionWorker>();
 var host = builder.Build();
 
 var streams = host.Services.GetRequiredService<IStreamRepository>();
+var relays = host.Services.GetRequiredService<IRelayRepository>();
 if (await streams.GetStreamAsync(streamId) is null)
 {
     var defaults = options.Defaults;
@@ -47,8 +48,7 @@ if (await streams.GetStreamAsync(streamId) is null)
         BatchMaxSize = defaults.BatchMaxSize, RetentionHours = defaults.RetentionHours,
         RelayWorkerCount = defaults.RelayWorkerCount, CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
     });
-    await host.Services.GetRequiredService<IRelayRepository>().CreateRelayConfigAsync(
-        new RelayConfig { ConfigId = 0, StreamId = streamId, EndpointUrl = endpointUrl });
+    await relays.CreateRelayConfigAsync(new RelayConfig { ConfigId = 0, StreamId = streamId, EndpointUrl = endpointUrl });
 }
 
 var manager = host.Services.GetRequiredService<StreamManager>();
@@ -81,7 +81,6 @@ else
 }
 
 Console.WriteLine(await streams.GetStreamStatsAsync(streamId));
-var relays = host.Services.GetRequiredService<IRelayRepository>();
 Console.WriteLine($"Dead letters: {await relays.GetDeadLetterCountAsync(streamId)}");
 foreach (var deadLetter in await relays.GetDeadLettersAsync(streamId))
     Console.WriteLine($"  {deadLetter.EndpointUrl}: {deadLetter.LastError}");
