@@ -260,8 +260,8 @@ public sealed class StreamRepository : IStreamRepository
 /// </summary>
 public sealed record StreamStats(
     string StreamId,
-    int MessageCount,
-    int UnprocessedCount,
+    long MessageCount,
+    long UnprocessedCount,
     long? OldestMessageAt,
     long? NewestMessageAt);
 

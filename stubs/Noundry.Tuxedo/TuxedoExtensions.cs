@@ -2,8 +2,8 @@
  * Stand-in for the Noundry.Tuxedo package, which NuGet does not serve: only the four query helpers
  * that SelroLix.Core calls on its SqliteConnection, handed on to Dapper. Rows map onto the
  * caller's type by column name; a type without a parameterless constructor (a positional record)
- * is built through its constructor, each value converted to the parameter's type and NULL giving
- * null or 0, since SQLite returns aggregates as Int64 and NULL aggregates without a column type.
+ * is built through its constructor, each value handed on as SQLite returns it (so an INTEGER column
+ * needs a long parameter) and NULL giving null or 0, since NULL aggregates come without a column type.
  */
 using System.Data;
 using System.Reflection;
@@ -37,9 +37,8 @@ public static class TuxedoExtensions
         => constructor.Invoke(constructor.GetParameters().Select(p =>
         {
             row.TryGetValue(p.Name!, out var value);
-            var target = Nullable.GetUnderlyingType(p.ParameterType) ?? p.ParameterType;
             return value is null or DBNull
                 ? (p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null)
-                : Convert.ChangeType(value, target);
+                : value;
         }).ToArray());
 }
