@@ -120,7 +120,7 @@ public sealed class RelayWorker
                 };
 
                 request.Content.Headers.ContentType =
-                    new System.Net.Http.Headers.MediaTypeHeaderValue(message.ContentType);
+                    System.Net.Http.Headers.MediaTypeHeaderValue.Parse(message.ContentType);
 
                 // Add custom headers
                 if (!string.IsNullOrEmpty(config.Headers))

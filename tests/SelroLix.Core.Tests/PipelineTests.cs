@@ -65,14 +65,14 @@ public class PipelineTests
         new ServiceCollection().AddHttpClient("RelayClient").Services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>(),
         NullLoggerFactory.Instance);
 
-    private static async Task SendAsync(StreamManager manager, string streamId, IEnumerable<string> texts)
+    private static async Task SendAsync(StreamManager manager, string streamId, IEnumerable<string> texts, string contentType = "text/plain")
     {
         Assert.True(manager.TryGetStream(streamId, out var context));
         foreach (var text in texts)
         {
             await context!.IngestChannel.Writer.WriteAsync(new IncomingMessage
             {
-                StreamId = streamId, ContentType = "text/plain", Payload = Encoding.UTF8.GetBytes(text),
+                StreamId = streamId, ContentType = contentType, Payload = Encoding.UTF8.GetBytes(text),
                 ReceivedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
             });
         }
@@ -119,7 +119,7 @@ public class PipelineTests
         var second = NewManager(db);
         await second.InitializeAsync();
         Assert.True(second.TryGetStream("s", out var context));
-        await SendAsync(second, "s", ["c"]);
+        await SendAsync(second, "s", ["c"], "text/plain; charset=utf-8");
         await WaitProcessedAsync(db, "s", 3);
         var disposing = Stopwatch.StartNew();
         await second.DisposeAsync();
@@ -129,7 +129,7 @@ public class PipelineTests
         Assert.Equal([(1L, "a"), (2L, "b"), (3L, "c")],
             (await db.QueryAsync<(long, string)>("SELECT sequence_number, CAST(payload AS TEXT) FROM messages ORDER BY message_id")));
         Assert.Equal(["a", "b", "c"], put.Requests.Select(r => r.Body).Order());
-        Assert.All(put.Requests, r => Assert.Equal(("PUT", "text/plain", "k1"), (r.Method, r.ContentType, r.Key)));
+        Assert.All(put.Requests, r => Assert.Equal(("PUT", r.Body == "c" ? "text/plain; charset=utf-8" : "text/plain", "k1"), (r.Method, r.ContentType, r.Key)));
         Assert.Equal(["a", "b", "c"], post.Requests.Select(r => r.Body).Order());
         Assert.All(post.Requests, r => Assert.Equal(("POST", (string?)null), (r.Method, r.Key)));
         Assert.Empty(disabled.Requests);
