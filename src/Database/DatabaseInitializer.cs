@@ -47,12 +47,12 @@ public sealed class DatabaseInitializer
         // mmap_size is in bytes, so MmapSizeMB 256 gives 268435456. busy_timeout lets a blocked
         // statement wait up to 5000 ms for a lock before failing.
         var sql = $"""
+            PRAGMA page_size = 8192;
             PRAGMA journal_mode = WAL;
             PRAGMA synchronous = NORMAL;
             PRAGMA cache_size = -{_settings.CacheSizeMB * 1024};
             PRAGMA temp_store = MEMORY;
             PRAGMA mmap_size = {_settings.MmapSizeMB * 1024 * 1024};
-            PRAGMA page_size = 8192;
             PRAGMA wal_autocheckpoint = {_settings.WalAutocheckpoint};
             PRAGMA busy_timeout = 5000;
         """;
