@@ -8,5 +8,5 @@ namespace SelroLix.Core.Telemetry;
 public interface IStreamTelemetry : IDisposable
 {
     Activity? StartBatchWriteActivity(int messageCount);
-    Activity? StartRelayActivity(string endpoint);
+    Activity? StartRelayActivity(string endpointUrl);
 }
